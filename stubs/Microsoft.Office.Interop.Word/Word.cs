@@ -1,0 +1,21 @@
+// Stand-in for Microsoft Word's interop assembly (Microsoft.Office.Interop.Word), which no
+// registry here serves and which needs Word itself to run. It holds only the members that
+// CreateDocument's region WordAsSeenOnTV names, as interfaces like Word's own; nothing here
+// talks to Word, and no job of the library calls it.
+namespace Microsoft.Office.Interop.Word
+{
+    public interface XMLNode
+    {
+        string Text { get; }
+    }
+
+    public interface Application
+    {
+        void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument);
+    }
+
+    public interface Document
+    {
+        void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument);
+    }
+}
