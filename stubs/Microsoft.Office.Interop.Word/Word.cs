@@ -11,11 +11,11 @@ namespace Microsoft.Office.Interop.Word
 
     public interface Application
     {
-        void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument);
+        void Quit(ref object saveChanges, ref object missing1, ref object missing2);
     }
 
     public interface Document
     {
-        void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument);
+        void Close(ref object saveChanges, ref object missing1, ref object missing2);
     }
 }
