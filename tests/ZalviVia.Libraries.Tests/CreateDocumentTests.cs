@@ -8,7 +8,7 @@ using Xunit;
 namespace ZalviVia.Libraries.Tests
 {
     // Runs the example's sample (Input.xml, Template.docx and the files they name) as the example does,
-    // from the test's output folder; FileCreationPath is Output/ there (App.config).
+    // from the test's output folder, with the example's App.config (FileCreationPath Output/).
     public class CreateDocumentTests
     {
         static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
@@ -36,11 +36,7 @@ namespace ZalviVia.Libraries.Tests
 
         static XDocument ReadPart(string docx, string partUri)
         {
-            using (Package package = Package.Open(docx, FileMode.Open, FileAccess.Read))
-            using (Stream stream = package.GetPart(new Uri(partUri, UriKind.Relative)).GetStream())
-            {
-                return XDocument.Load(stream);
-            }
+            return XDocument.Load(new MemoryStream(ReadBytes(docx, partUri)));
         }
 
         static byte[] ReadBytes(string docx, string partUri)
