@@ -167,16 +167,18 @@ namespace ZalviVia.Libraries
         /// <param name="newImageFileName">Path to image to replace with.</param>
         /// <param name="relationId">The relation Id of the image to replace.</param>
         /// <param name="wp"></param>
+        /// <param name="docXmlPart">The header part that holds the image.</param>
         /// <returns></returns>
         public virtual string ReplaceImageInHeaderImagePart(string newImageFileName,
             string relationId,
-            WordprocessingDocument wp)
+            WordprocessingDocument wp,
+            System.IO.Packaging.PackagePart docXmlPart)
         {
             foreach (HeaderPart headerPart in wp.MainDocumentPart.HeaderParts)
             {
                 foreach (ImagePart imagePart in headerPart.ImageParts)
                 {
-                    if (headerPart.GetIdOfPart(imagePart) == relationId)
+                    if (headerPart.Uri == docXmlPart.Uri && headerPart.GetIdOfPart(imagePart) == relationId)
                     {
                         if (File.Exists(newImageFileName))
                         {
@@ -201,16 +203,18 @@ namespace ZalviVia.Libraries
         /// <param name="newImageFileName">Path to image to replace with.</param>
         /// <param name="relationId">The relation Id of the image to replace.</param>
         /// <param name="wp"></param>
+        /// <param name="docXmlPart">The footer part that holds the image.</param>
         /// <returns></returns>
         public virtual string ReplaceImageInFooterImagePart(string newImageFileName,
             string relationId,
-            WordprocessingDocument wp)
+            WordprocessingDocument wp,
+            System.IO.Packaging.PackagePart docXmlPart)
         {
             foreach (FooterPart footerPart in wp.MainDocumentPart.FooterParts)
             {
                 foreach (ImagePart imagePart in footerPart.ImageParts)
                 {
-                    if (footerPart.GetIdOfPart(imagePart) == relationId)
+                    if (footerPart.Uri == docXmlPart.Uri && footerPart.GetIdOfPart(imagePart) == relationId)
                     {
                         if (File.Exists(newImageFileName))
                         {
@@ -322,7 +326,7 @@ namespace ZalviVia.Libraries
                     {
                         corrRelId = blipNode.Attributes["r:embed"].Value;
                         blipNode.Attributes["r:embed"].Value =
-                          ReplaceImageInHeaderImagePart(newImageFileName, corrRelId, wp);
+                          ReplaceImageInHeaderImagePart(newImageFileName, corrRelId, wp, docXmlPart);
                     }
                     else
                     {
@@ -375,7 +379,7 @@ namespace ZalviVia.Libraries
                         string corrRelId = blipNode.Attributes["r:embed"].Value;
 
                         blipNode.Attributes["r:embed"].Value =
-                          ReplaceImageInFooterImagePart(newImageFileName, corrRelId, wp);
+                          ReplaceImageInFooterImagePart(newImageFileName, corrRelId, wp, docXmlPart);
                     }
                     else
                     {

@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Packaging;
 using System.Linq;
 using System.Xml.Linq;
+using DocumentFormat.OpenXml.Packaging;
 using Xunit;
 
 namespace ZalviVia.Libraries.Tests
@@ -88,6 +89,42 @@ namespace ZalviVia.Libraries.Tests
 
             output = Make(input => Named(input, "BodyPicture").Value = "Images/Missing.png");
             Assert.Equal(ReadBytes("Template.docx", "/word/media/image1.png"), ReadBytes(output, "/word/media/image1.png"));
+
+            // a second header and footer whose own image has the same part-local id as the tagged ones
+            string template = Path.GetTempFileName();
+            File.Copy("Template.docx", template, true);
+            using (WordprocessingDocument wp = WordprocessingDocument.Open(template, true))
+            {
+                AddPartWithImage(wp.MainDocumentPart.AddNewPart<HeaderPart>(), "hdr");
+                AddPartWithImage(wp.MainDocumentPart.AddNewPart<FooterPart>(), "ftr");
+            }
+            output = Make(template: template);
+            using (WordprocessingDocument wp = WordprocessingDocument.Open(output, false))
+            {
+                Assert.Equal(new[] { "Header.png", "Body.png" }, wp.MainDocumentPart.HeaderParts.Select(h => ImageName(h.GetPartById("rId1"))));
+                Assert.Equal(new[] { "Footer.png", "Body.png" }, wp.MainDocumentPart.FooterParts.Select(f => ImageName(f.GetPartById("rId1"))));
+            }
+        }
+
+        static void AddPartWithImage(OpenXmlPart part, string root)
+        {
+            using (Stream image = File.OpenRead("Images/Body.png"))
+            {
+                part.AddNewPart<ImagePart>("image/png", "rId1").FeedData(image);
+            }
+            using (StreamWriter writer = new StreamWriter(part.GetStream()))
+            {
+                writer.Write("<w:" + root + " xmlns:w=\"" + W.NamespaceName + "\"/>");
+            }
+        }
+
+        static string ImageName(OpenXmlPart image)
+        {
+            using (MemoryStream bytes = new MemoryStream())
+            {
+                image.GetStream().CopyTo(bytes);
+                return new[] { "Body.png", "Header.png", "Footer.png" }.Single(name => File.ReadAllBytes("Images/" + name).SequenceEqual(bytes.ToArray()));
+            }
         }
 
         [Fact]
