@@ -643,7 +643,7 @@ namespace ZalviVia.Libraries
 
             foreach (XmlNode tmpNode in nodes)
             {
-                foreach (XmlAttribute onc in tmpNode.SelectSingleNode("./w:tag", nsmgr).Attributes)
+                foreach (XmlAttribute onc in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
                 {
                     if (IsRepeatingTableRow(onc.Value))
                     {
@@ -686,7 +686,7 @@ namespace ZalviVia.Libraries
             }
             foreach (XmlNode tmpNode in nodes)
             {
-                foreach (XmlAttribute onc in tmpNode.SelectSingleNode("./w:tag", nsmgr).Attributes)
+                foreach (XmlAttribute onc in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
                 {
                     if (IsRepeatingTableRow(onc.Value))
                     {
@@ -730,7 +730,7 @@ namespace ZalviVia.Libraries
             }
             foreach (XmlNode tmpNode in nodes)
             {
-                foreach (XmlAttribute onc in tmpNode.SelectSingleNode("./w:tag", nsmgr).Attributes)
+                foreach (XmlAttribute onc in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
                 {
                     if (IsRepeatingTableRow(onc.Value))
                     {

@@ -30,6 +30,27 @@ namespace ZalviVia.Libraries.Tests
             return createDocument.OfficeDocumentFileNamePath;
         }
 
+        static string CopyOfTemplate(Action<WordprocessingDocument> edit)
+        {
+            string template = Path.GetTempFileName();
+            File.Copy("Template.docx", template, true);
+            using (WordprocessingDocument wp = WordprocessingDocument.Open(template, true))
+            {
+                edit(wp);
+            }
+            return template;
+        }
+
+        static string TemplateWithDocument(Action<XDocument> edit)
+        {
+            return CopyOfTemplate(wp =>
+            {
+                XDocument document = XDocument.Load(wp.MainDocumentPart.GetStream());
+                edit(document);
+                document.Save(wp.MainDocumentPart.GetStream(FileMode.Create));
+            });
+        }
+
         static XElement Named(XDocument input, string tag)
         {
             return input.Descendants().Single(e => (string)e.Element("TAG") == tag).Element("FromFileLocation");
@@ -91,14 +112,11 @@ namespace ZalviVia.Libraries.Tests
             Assert.Equal(ReadBytes("Template.docx", "/word/media/image1.png"), ReadBytes(output, "/word/media/image1.png"));
 
             // a second header and footer whose own image has the same part-local id as the tagged ones
-            string template = Path.GetTempFileName();
-            File.Copy("Template.docx", template, true);
-            using (WordprocessingDocument wp = WordprocessingDocument.Open(template, true))
+            output = Make(template: CopyOfTemplate(wp =>
             {
                 AddPartWithImage(wp.MainDocumentPart.AddNewPart<HeaderPart>(), "hdr");
                 AddPartWithImage(wp.MainDocumentPart.AddNewPart<FooterPart>(), "ftr");
-            }
-            output = Make(template: template);
+            }));
             using (WordprocessingDocument wp = WordprocessingDocument.Open(output, false))
             {
                 Assert.Equal(new[] { "Header.png", "Body.png" }, wp.MainDocumentPart.HeaderParts.Select(h => ImageName(h.GetPartById("rId1"))));
@@ -138,6 +156,10 @@ namespace ZalviVia.Libraries.Tests
             Assert.Contains("/ns0:Order[1]/Customer[2]/Line[1]/Product[1]", xpaths);
             Assert.DoesNotContain("/ns0:Order[1]/Customer[2]/Line[2]/Product[1]", xpaths);
             Assert.All(tables, t => Assert.Single(t.Elements(W + "p")));
+
+            // a bound control without a tag in the record row
+            document = ReadPart(Make(template: TemplateWithDocument(d => d.Descendants(W + "tag").First(t => (string)t.Attribute(W + "val") == "CustomerName").Remove())), "/word/document.xml");
+            Assert.Equal(new[] { 4, 2 }, document.Descendants(W + "tbl").Select(t => t.Elements(W + "tr").Count()));
 
             document = ReadPart(Make(input => input.Descendants("Header").Single().Add(new XElement("DynamicTableSpacing", "False"))), "/word/document.xml");
             Assert.Equal(2, document.Descendants(W + "tbl").Count());
