@@ -177,9 +177,12 @@ namespace ZalviVia.Libraries
             string targetNamespace = "";
             int tableCount = 0;
             //Start processing tables
-            foreach (XmlNode tbl in tblList)
+            foreach (XmlNode tbl in tblList.Cast<XmlNode>().ToList())
             {
                 tableCount++;
+                // a table bound to the same records as an earlier one was copied and removed with it
+                if (tbl.ParentNode == null)
+                    continue;
                 string curNameSpace = GetNamespace(tbl, xDoc);
                 string rootNode = GetRowXpath(tbl, xDoc);
                 string headerNode = GetHeaderXpath(tbl, xDoc, rootNode);
@@ -249,9 +252,12 @@ namespace ZalviVia.Libraries
                     string targetNamespace = "";
                     int tableCount = 0;
                     //Start processing tables
-                    foreach (XmlNode tbl in tblList)
+                    foreach (XmlNode tbl in tblList.Cast<XmlNode>().ToList())
                     {
                         tableCount++;
+                        // a table bound to the same records as an earlier one was copied and removed with it
+                        if (tbl.ParentNode == null)
+                            continue;
                         string curNameSpace = GetNamespace(tbl, xDoc);
                         string rootNode = GetRowXpath(tbl, xDoc);
                         string headerNode = GetHeaderXpath(tbl, xDoc, rootNode);
@@ -853,7 +859,7 @@ namespace ZalviVia.Libraries
             manager.AddNamespace("w", presentationmlNamespace);
             XmlNodeList tblList = xmlDoc.SelectNodes("//w:tbl", manager);
             Trace.WriteLine("CreateDocument CopyTable");
-            foreach (XmlNode xNode in tblList)
+            foreach (XmlNode xNode in tblList.Cast<XmlNode>().ToList())
             {
                 XmlNode firstNode = null;
 

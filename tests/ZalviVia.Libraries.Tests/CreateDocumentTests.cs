@@ -161,6 +161,10 @@ namespace ZalviVia.Libraries.Tests
             document = ReadPart(Make(template: TemplateWithDocument(d => d.Descendants(W + "tag").First(t => (string)t.Attribute(W + "val") == "CustomerName").Remove())), "/word/document.xml");
             Assert.Equal(new[] { 4, 2 }, document.Descendants(W + "tbl").Select(t => t.Elements(W + "tr").Count()));
 
+            // a second table bound to the same records
+            document = ReadPart(Make(template: TemplateWithDocument(d => d.Descendants(W + "tbl").Single().AddAfterSelf(new XElement(W + "p"), new XElement(d.Descendants(W + "tbl").Single())))), "/word/document.xml");
+            Assert.Equal(new[] { 4, 2, 4, 2 }, document.Descendants(W + "tbl").Select(t => t.Elements(W + "tr").Count()));
+
             document = ReadPart(Make(input => input.Descendants("Header").Single().Add(new XElement("DynamicTableSpacing", "False"))), "/word/document.xml");
             Assert.Equal(2, document.Descendants(W + "tbl").Count());
             Assert.Empty(document.Descendants(W + "tbl").Elements(W + "p"));
