@@ -177,18 +177,7 @@ namespace ZalviVia.Libraries.Tests
             Assert.Equal("Charles Babbage", (string)item.Root.Elements("Customer").Last().Element("Name"));
             Assert.Equal("Template.docx", (string)item.Descendants("TemplateToUse").Single());
 
-            string template = Path.GetTempFileName();
-            File.Copy("Template.docx", template, true);
-            using (Package package = Package.Open(template, FileMode.Open, FileAccess.ReadWrite))
-            {
-                PackagePart document = package.GetPart(new Uri("/word/document.xml", UriKind.Relative));
-                foreach (PackageRelationship relationship in document.GetRelationshipsByType("http://schemas.openxmlformats.org/officeDocument/2006/relationships/customXml").ToList())
-                {
-                    document.DeleteRelationship(relationship.Id);
-                }
-                package.DeletePart(new Uri("/customXml/item1.xml", UriKind.Relative));
-                package.DeletePart(new Uri("/customXml/itemProps1.xml", UriKind.Relative));
-            }
+            string template = CopyOfTemplate(wp => wp.MainDocumentPart.DeleteParts(wp.MainDocumentPart.CustomXmlParts.ToList()));
             item = ReadPart(Make(template: template), "/customXML/item1.xml");
             Assert.Equal("Charles Babbage", (string)item.Root.Elements("Customer").Last().Element("Name"));
         }
