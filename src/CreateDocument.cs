@@ -36,7 +36,7 @@ namespace ZalviVia.Libraries
         private const string strPropsPartXml =
          "<?xml version='1.0' encoding='UTF-8' standalone='no'?>\r\n        <ds:datastoreItem ds:itemID='{C65DD089-F388-4A84-8443-BC4CB07DEB45}'\r\n        xmlns:ds='http://schemas.openxmlformats.org/officedocument/2006/2/customXml'>\r\n        </ds:datastoreItem>";
         private const string customXmlNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/customXml";
-        private const string presentationmlNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        private const string wordprocessingmlNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         private const string drawingmlNamespace = "http://schemas.openxmlformats.org/drawingml/2006/main";
         private const string relationshipNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         private const string pictureNamespace = "http://schemas.openxmlformats.org/drawingml/2006/picture";
@@ -68,8 +68,8 @@ namespace ZalviVia.Libraries
         public CreateDocument()
         {
             this.namespaceManager = new XmlNamespaceManager(this.nt);
-            this.namespaceManager.AddNamespace("p", presentationmlNamespace);
-            this.namespaceManager.AddNamespace("w", presentationmlNamespace);
+            this.namespaceManager.AddNamespace("p", wordprocessingmlNamespace);
+            this.namespaceManager.AddNamespace("w", wordprocessingmlNamespace);
             this.namespaceManager.AddNamespace("a", drawingmlNamespace);
             this.namespaceManager.AddNamespace("r", relationshipNamespace);
             this.namespaceManager.AddNamespace("pic", pictureNamespace);
@@ -496,7 +496,7 @@ namespace ZalviVia.Libraries
             //create a namespace manager and add supported namespaces
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
             string headerXpath = "";
             string baseNode = "";
             //get baseNode
@@ -584,7 +584,7 @@ namespace ZalviVia.Libraries
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
             //tag contains the actual xpath
             string tag = "";
             string alias = "";
@@ -628,7 +628,7 @@ namespace ZalviVia.Libraries
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
             XmlNode retRepeatingRowNode = null;
             List<XmlNode> nodes = new List<XmlNode>();
             foreach (XmlNode tmpNode in node.SelectNodes("./w:tr", nsmgr))
@@ -664,7 +664,7 @@ namespace ZalviVia.Libraries
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
             int retRepeatingRowNode = 0;
             List<XmlNode> nodes = new List<XmlNode>();
             List<XmlNode> cnodes = new List<XmlNode>();
@@ -707,7 +707,7 @@ namespace ZalviVia.Libraries
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
             int retRepeatingRowNode = 0;
             List<XmlNode> nodes = new List<XmlNode>();
             List<XmlNode> cnodes = new List<XmlNode>();
@@ -759,7 +759,7 @@ namespace ZalviVia.Libraries
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
 
             string strResult = "";
             //Try to retreive the namespace from the dataBinding Attribute
@@ -808,7 +808,7 @@ namespace ZalviVia.Libraries
             // create a namespace manager and add supported namespaces
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
 
             return xmlDoc.SelectNodes("//w:tbl", nsmgr);
         }
@@ -856,7 +856,7 @@ namespace ZalviVia.Libraries
             bool TablesCopied = false;
             XmlNamespaceManager manager = new XmlNamespaceManager(xmlDoc.NameTable);
             manager.AddNamespace("ds", customXmlNamespace);
-            manager.AddNamespace("w", presentationmlNamespace);
+            manager.AddNamespace("w", wordprocessingmlNamespace);
             XmlNodeList tblList = xmlDoc.SelectNodes("//w:tbl", manager);
             Trace.WriteLine("CreateDocument CopyTable");
             foreach (XmlNode xNode in tblList.Cast<XmlNode>().ToList())
@@ -973,7 +973,7 @@ namespace ZalviVia.Libraries
             }
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlMainXMLDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
-            nsmgr.AddNamespace("w", presentationmlNamespace);
+            nsmgr.AddNamespace("w", wordprocessingmlNamespace);
             int sdtRowNum = 1;
             // get the index of the "REPEATING" row
             int InsertRowNodeIndex = GetInsertRowNodeIndex(tableNode, xmlMainXMLDoc);

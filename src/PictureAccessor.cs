@@ -9,7 +9,7 @@ namespace ZalviVia.Libraries
     public class PictureAccessor
     {
         const string customXmlNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/customXml";
-        const string presentationmlNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        const string wordprocessingmlNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         const string drawingmlNamespace = "http://schemas.openxmlformats.org/drawingml/2006/main";
         const string relationshipNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         const string pictureNamespace = "http://schemas.openxmlformats.org/drawingml/2006/picture";
@@ -24,8 +24,8 @@ namespace ZalviVia.Libraries
         public PictureAccessor()
         {
             namespaceManager = new XmlNamespaceManager(nt);
-            namespaceManager.AddNamespace("p", presentationmlNamespace);
-            namespaceManager.AddNamespace("w", presentationmlNamespace);
+            namespaceManager.AddNamespace("p", wordprocessingmlNamespace);
+            namespaceManager.AddNamespace("w", wordprocessingmlNamespace);
             namespaceManager.AddNamespace("a", drawingmlNamespace);
             namespaceManager.AddNamespace("r", relationshipNamespace);
             namespaceManager.AddNamespace("pic", pictureNamespace);
