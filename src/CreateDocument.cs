@@ -566,7 +566,7 @@ namespace ZalviVia.Libraries
 
         private string ExtractHeader(string attrdata, string baseNode)
         {
-            //extract the xpath prior the onc containing the predicate
+            //extract the xpath prior the one containing the predicate
             string Result = "";
             try
             {
@@ -593,21 +593,21 @@ namespace ZalviVia.Libraries
             {
                 if (tmpNode.SelectSingleNode("./w:tag", nsmgr) != null)
                 {
-                    foreach (XmlAttribute onc in tmpNode.SelectSingleNode("./w:tag", nsmgr).Attributes)
+                    foreach (XmlAttribute xAttr in tmpNode.SelectSingleNode("./w:tag", nsmgr).Attributes)
                     {
-                        if (onc.Name == "w:val")
+                        if (xAttr.Name == "w:val")
                         {
-                            tag = onc.InnerXml;
+                            tag = xAttr.InnerXml;
                         }
                     }
                 }
                 if (tmpNode.SelectSingleNode("./w:alias", nsmgr) != null)
                 {
-                    foreach (XmlAttribute onc in tmpNode.SelectSingleNode("./w:alias", nsmgr).Attributes)
+                    foreach (XmlAttribute xAttr in tmpNode.SelectSingleNode("./w:alias", nsmgr).Attributes)
                     {
-                        if (onc.Name == "w:val")
+                        if (xAttr.Name == "w:val")
                         {
-                            alias = onc.InnerXml;
+                            alias = xAttr.InnerXml;
                         }
                     }
                 }
@@ -649,9 +649,9 @@ namespace ZalviVia.Libraries
 
             foreach (XmlNode tmpNode in nodes)
             {
-                foreach (XmlAttribute onc in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
+                foreach (XmlAttribute xAttr in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
                 {
-                    if (IsRepeatingTableRow(onc.Value))
+                    if (IsRepeatingTableRow(xAttr.Value))
                     {
                         retRepeatingRowNode = tmpNode;
                     }
@@ -692,9 +692,9 @@ namespace ZalviVia.Libraries
             }
             foreach (XmlNode tmpNode in nodes)
             {
-                foreach (XmlAttribute onc in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
+                foreach (XmlAttribute xAttr in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
                 {
-                    if (IsRepeatingTableRow(onc.Value))
+                    if (IsRepeatingTableRow(xAttr.Value))
                     {
                         retRepeatingRowNode = cnodes.IndexOf(tmpNode);
                     }
@@ -736,9 +736,9 @@ namespace ZalviVia.Libraries
             }
             foreach (XmlNode tmpNode in nodes)
             {
-                foreach (XmlAttribute onc in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
+                foreach (XmlAttribute xAttr in tmpNode.SelectNodes("./w:tag/@*", nsmgr))
                 {
-                    if (IsRepeatingTableRow(onc.Value))
+                    if (IsRepeatingTableRow(xAttr.Value))
                     {
                         retRepeatingRowNode = cnodes.Count - cnodes.IndexOf(tmpNode);
                     }
@@ -790,11 +790,11 @@ namespace ZalviVia.Libraries
             XmlNode nNode = node.SelectSingleNode(path, nsmgr);
             if (nNode != null)
             {
-                foreach (XmlAttribute onc in nNode.Attributes)
+                foreach (XmlAttribute xAttr in nNode.Attributes)
                 {
-                    if (onc.Name == "w:prefixMappings")
+                    if (xAttr.Name == "w:prefixMappings")
                     {
-                        strResult = onc.InnerXml;
+                        strResult = xAttr.InnerXml;
                         strResult = strResult.Substring(strResult.IndexOf('\'') + 1, (strResult.LastIndexOf('\'') - strResult.IndexOf('\'')) - 1);
                         break;
                     }
@@ -932,11 +932,11 @@ namespace ZalviVia.Libraries
                 {
                     if (cNode.SelectSingleNode("./w:sdtPr/w:id", nsmgr) != null)
                     {
-                        foreach (XmlAttribute onc in cNode.SelectSingleNode("./w:sdtPr/w:id", nsmgr).Attributes)
+                        foreach (XmlAttribute xAttr in cNode.SelectSingleNode("./w:sdtPr/w:id", nsmgr).Attributes)
                         {
-                            if (onc.Name == "w:val")
+                            if (xAttr.Name == "w:val")
                             {
-                                onc.Value = tableCount.ToString() + (intSdtPr.ToString()) + Id.ToString();
+                                xAttr.Value = tableCount.ToString() + (intSdtPr.ToString()) + Id.ToString();
                             }
                         }
                     }
@@ -949,11 +949,11 @@ namespace ZalviVia.Libraries
                 {
                     if (cNode.SelectSingleNode("./w:sdtPr/w:id", nsmgr) != null)
                     {
-                        foreach (XmlAttribute onc in cNode.SelectSingleNode("./w:sdtPr/w:id", nsmgr).Attributes)
+                        foreach (XmlAttribute xAttr in cNode.SelectSingleNode("./w:sdtPr/w:id", nsmgr).Attributes)
                         {
-                            if (onc.Name == "w:val")
+                            if (xAttr.Name == "w:val")
                             {
-                                onc.Value = tableCount.ToString() + (Id + 1).ToString() + intSDTId.ToString() + intSDTPr.ToString();
+                                xAttr.Value = tableCount.ToString() + (Id + 1).ToString() + intSDTId.ToString() + intSDTPr.ToString();
                             }
                         }
                     }
