@@ -905,7 +905,7 @@ namespace ZalviVia.Libraries
                                 AddTableEntriesXPath(xmlDoc, newNode, repeatingRecordNodeList[repeatingLoop], repeatingRecordNodeList[repeatingLoop].SelectNodes(lineitemStand.Remove((lineitemStand.LastIndexOf(']') - 2))), repeatingLoop);
                                 lastNode = newNode;
                                 Trace.WriteLine("CreateDocument CopyTable Update id");
-                                UpdateStdId(lastNode.SelectNodes("./w:tr", manager), repeatingLoop, tableCount, manager);
+                                UpdateSdtId(lastNode.SelectNodes("./w:tr", manager), repeatingLoop, tableCount, manager);
                                 TablesCopied = true;
                             }
                         }
@@ -920,10 +920,10 @@ namespace ZalviVia.Libraries
             Trace.WriteLine("CreateDocument CopyTable Done");
         }
 
-        private void UpdateStdId(XmlNodeList nodeList, int Id, int tableCount, XmlNamespaceManager nsmgr)
+        private void UpdateSdtId(XmlNodeList nodeList, int Id, int tableCount, XmlNamespaceManager nsmgr)
         {
-            int intSDTId = 10000;
-            int intSdtPr = 1000;
+            int intRowId = 10000;
+            int intCellSdtId = 1000;
 
             foreach (XmlNode xNode in nodeList)
             {
@@ -936,14 +936,14 @@ namespace ZalviVia.Libraries
                         {
                             if (xAttr.Name == "w:val")
                             {
-                                xAttr.Value = tableCount.ToString() + (intSdtPr.ToString()) + Id.ToString();
+                                xAttr.Value = tableCount.ToString() + intCellSdtId.ToString() + Id.ToString();
                             }
                         }
                     }
-                    intSdtPr++;
+                    intCellSdtId++;
                 }
 
-                int intSDTPr = 1;
+                int intRowSdtNum = 1;
                 //lets update the rows
                 foreach (XmlNode cNode in xNode.SelectNodes("./w:sdt", nsmgr))
                 {
@@ -953,13 +953,13 @@ namespace ZalviVia.Libraries
                         {
                             if (xAttr.Name == "w:val")
                             {
-                                xAttr.Value = tableCount.ToString() + (Id + 1).ToString() + intSDTId.ToString() + intSDTPr.ToString();
+                                xAttr.Value = tableCount.ToString() + (Id + 1).ToString() + intRowId.ToString() + intRowSdtNum.ToString();
                             }
                         }
                     }
-                    intSDTPr++;
+                    intRowSdtNum++;
                 }
-                intSDTId++;
+                intRowId++;
             }
         }
 
