@@ -665,7 +665,7 @@ namespace ZalviVia.Libraries
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
             nsmgr.AddNamespace("w", wordprocessingmlNamespace);
-            int retRepeatingRowNode = 0;
+            int retRepeatingRowNodeIndex = 0;
             List<XmlNode> nodes = new List<XmlNode>();
             List<XmlNode> cnodes = new List<XmlNode>();
             foreach (XmlNode tmpNode in node.SelectNodes("./w:tr", nsmgr))
@@ -696,11 +696,11 @@ namespace ZalviVia.Libraries
                 {
                     if (IsRepeatingTableRow(xAttr.Value))
                     {
-                        retRepeatingRowNode = cnodes.IndexOf(tmpNode);
+                        retRepeatingRowNodeIndex = cnodes.IndexOf(tmpNode);
                     }
                 }
             }
-            return retRepeatingRowNode;
+            return retRepeatingRowNodeIndex;
         }
 
         private int GetInsertRowNodeIndex(XmlNode node, XmlDocument xDoc)
@@ -708,7 +708,7 @@ namespace ZalviVia.Libraries
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
             nsmgr.AddNamespace("ds", customXmlNamespace);
             nsmgr.AddNamespace("w", wordprocessingmlNamespace);
-            int retRepeatingRowNode = 0;
+            int retInsertRowNodeIndex = 0;
             List<XmlNode> nodes = new List<XmlNode>();
             List<XmlNode> cnodes = new List<XmlNode>();
             foreach (XmlNode tmpNode in node.SelectNodes("./w:tr", nsmgr))
@@ -740,12 +740,12 @@ namespace ZalviVia.Libraries
                 {
                     if (IsRepeatingTableRow(xAttr.Value))
                     {
-                        retRepeatingRowNode = cnodes.Count - cnodes.IndexOf(tmpNode);
+                        retInsertRowNodeIndex = cnodes.Count - cnodes.IndexOf(tmpNode);
                     }
                 }
             }
 
-            return retRepeatingRowNode;
+            return retInsertRowNodeIndex;
         }
 
         private bool IsRepeatingTableRow(string rowTag)
@@ -1172,10 +1172,10 @@ namespace ZalviVia.Libraries
 
             bool IsXmlDocumentModified = false;
 
-            XmlNodeList rowsReplaceList = xmlDoc.SelectNodes("//w:sdt[w:sdtPr/w:tag[@w:val='" + tagName + "']]", this.namespaceManager);
-            if (rowsReplaceList != null)
+            XmlNodeList sdtReplaceList = xmlDoc.SelectNodes("//w:sdt[w:sdtPr/w:tag[@w:val='" + tagName + "']]", this.namespaceManager);
+            if (sdtReplaceList != null)
             {
-                foreach (XmlNode singleNode in rowsReplaceList)
+                foreach (XmlNode singleNode in sdtReplaceList)
                 {
                     XmlElement xmlElement = (XmlElement)singleNode.SelectSingleNode("w:sdtContent", this.namespaceManager);
                     //Should be r (Item List)
@@ -1187,18 +1187,18 @@ namespace ZalviVia.Libraries
                     if (xmlElement != null)
                     {
                         StringReader str = new StringReader((string)value);
-                        XmlNode currentRowNode = null;
-                        XmlNode newRowNode = null;
-                        XmlNode previousRowNode = null;
+                        XmlNode currentRunNode = null;
+                        XmlNode newRunNode = null;
+                        XmlNode previousRunNode = null;
 
                         if (xmlElement.SelectSingleNode("./w:r", namespaceManager) != null)
                         {
-                            currentRowNode = xmlElement.SelectSingleNode("./w:r", namespaceManager);
-                            previousRowNode = currentRowNode;
+                            currentRunNode = xmlElement.SelectSingleNode("./w:r", namespaceManager);
+                            previousRunNode = currentRunNode;
                         }
                         else
                         {
-                            currentRowNode = null;
+                            currentRunNode = null;
                         }
                         string currentValue = "";
                         int currentLoop = 0;
@@ -1208,13 +1208,13 @@ namespace ZalviVia.Libraries
                             XmlNodeList textNodes;
 
                             //Insert Break Tag
-                            if ((currentLoop > 0) && (currentRowNode != null))
+                            if ((currentLoop > 0) && (currentRunNode != null))
                             {
-                                newRowNode = currentRowNode.Clone();
-                                newRowNode.InsertBefore(xmlDoc.CreateElement("w", "br",
+                                newRunNode = currentRunNode.Clone();
+                                newRunNode.InsertBefore(xmlDoc.CreateElement("w", "br",
                                                                              this.namespaceManager.LookupNamespace("w")),
-                                                    newRowNode.SelectSingleNode("./w:t", this.namespaceManager));
-                                textNodes = newRowNode.SelectNodes("./w:t", this.namespaceManager);
+                                                    newRunNode.SelectSingleNode("./w:t", this.namespaceManager));
+                                textNodes = newRunNode.SelectNodes("./w:t", this.namespaceManager);
                             }
                             else
                             {
@@ -1231,11 +1231,11 @@ namespace ZalviVia.Libraries
                                 }
                             }
 
-                            if (newRowNode != null)
+                            if (newRunNode != null)
                             {
                                 //There is more than one line so add skip row
-                                xmlElement.InsertAfter(newRowNode, previousRowNode);
-                                previousRowNode = newRowNode;
+                                xmlElement.InsertAfter(newRunNode, previousRunNode);
+                                previousRunNode = newRunNode;
                             }
                             currentLoop++;
                         }

@@ -414,16 +414,16 @@ namespace ZalviVia.Libraries
                          UriKind.Relative);
 
 
-            ImagePart imagePart2 = mp.AddImagePart(
+            ImagePart imagePart = mp.AddImagePart(
                                 documentManager.GetContentType(newImageFileName));
 
             using (FileStream fileStream =
                  new FileStream(newImageFileName, FileMode.Open))
             {
-                imagePart2.FeedData(fileStream);
+                imagePart.FeedData(fileStream);
             }
 
-            rId = wp.MainDocumentPart.GetIdOfPart(imagePart2);
+            rId = wp.MainDocumentPart.GetIdOfPart(imagePart);
 
             return rId;
         }
