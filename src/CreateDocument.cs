@@ -1298,9 +1298,9 @@ namespace ZalviVia.Libraries
             return type.Assembly.GetName().Version.ToString();
         }
 
-        #endregion distributed template handling
+        #endregion
 
-        #region WordAsSeenOnTV
+        #region Word interop
 
         private object varFalseValue = false;
         private object varTrueValue = true;

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft Word's interop assembly (Microsoft.Office.Interop.Word), which no
 // registry here serves and which needs Word itself to run. It holds only the members that
-// CreateDocument's region WordAsSeenOnTV names, as interfaces like Word's own; nothing here
+// CreateDocument's region "Word interop" names, as interfaces like Word's own; nothing here
 // talks to Word, and no job of the library calls it.
 namespace Microsoft.Office.Interop.Word
 {
