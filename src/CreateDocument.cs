@@ -77,7 +77,6 @@ namespace ZalviVia.Libraries
 
         public string CreateNewFile(string templateFileUrl)
         {
-            string strTemplatePath = templateFileUrl;
             string strFOutputUrl = string.Empty;
             try
             {
@@ -94,7 +93,7 @@ namespace ZalviVia.Libraries
                 Trace.WriteLine("Directory successfully created.");
             }
             officeDocumentFileNamePath = string.Format(strFOutputUrl + "ZalviViaOutput_{0}.docx", Guid.NewGuid());
-            File.Copy(strTemplatePath, officeDocumentFileNamePath, true);
+            File.Copy(templateFileUrl, officeDocumentFileNamePath, true);
             return officeDocumentFileNamePath;
         }
 
@@ -210,7 +209,6 @@ namespace ZalviVia.Libraries
         public bool CreateZalviViaDocument(System.IO.Stream inputMsg)
         {
             XmlDocument xmlMainXMLDocument = new XmlDocument();
-            MemoryStream msXml = new MemoryStream();
             xmlMainXMLDocument.Load(HandleNewLineInXmlData(inputMsg));
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlMainXMLDocument.NameTable);
             Trace.WriteLine("CreateDocument ZalviViaTemplateNameSpace = " + ZalviViaTemplateNamespace);
@@ -352,8 +350,7 @@ namespace ZalviVia.Libraries
                 }
             }
             byte[] cleanedXml = UTF8Encoding.UTF8.GetBytes(sWriter.ToString());
-            System.IO.Stream str = new MemoryStream(cleanedXml);
-            return str;
+            return new MemoryStream(cleanedXml);
         }
 
         private Stream HandleNewLineInXmlData(Stream data)
@@ -422,8 +419,7 @@ namespace ZalviVia.Libraries
                 }
             }
             byte[] cleanedXml = UTF8Encoding.UTF8.GetBytes(sWriter.ToString());
-            System.IO.Stream str = new MemoryStream(cleanedXml);
-            return str;
+            return new MemoryStream(cleanedXml);
         }
 
 
@@ -481,7 +477,7 @@ namespace ZalviVia.Libraries
             }
             catch (Exception ex)
             {
-                throw new Exception("Could not load AppSettings to convert tokens: " + ex.Message.ToString());
+                throw new Exception("Could not load AppSettings to convert tokens: " + ex.Message);
             }
         }
 
@@ -1145,7 +1141,7 @@ namespace ZalviVia.Libraries
                         using (Stream st = pkgPart.GetStream(FileMode.Open, FileAccess.Write))
                         {
                             st.Position = 0;
-                            st.SetLength(xmlDoc.InnerXml.ToString().Length);
+                            st.SetLength(xmlDoc.InnerXml.Length);
                             using (StreamWriter sw = new StreamWriter(st))
                             {
                                 xmlDoc.Save(sw);

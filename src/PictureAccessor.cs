@@ -47,8 +47,7 @@ namespace ZalviVia.Libraries
             System.IO.Packaging.Package pkg, XmlDocument xmlData, string targetNamespace)
         {
             XmlNamespaceManager nsmanager = new XmlNamespaceManager(xmlData.NameTable);
-            string TargetNamespacePrefix = "ns0";
-            nsmanager.AddNamespace(TargetNamespacePrefix, targetNamespace);
+            nsmanager.AddNamespace("ns0", targetNamespace);
             nsmanager.AddNamespace(
                 "ns1", "ZalviVia.BizTalk.Schemas.OfficeTemplate/3.0");
 
@@ -81,8 +80,7 @@ namespace ZalviVia.Libraries
             string targetNamespace)
         {
             XmlNamespaceManager nsmanager = new XmlNamespaceManager(xmlData.NameTable);
-            string TargetNamespacePrefix = "ns0";
-            nsmanager.AddNamespace(TargetNamespacePrefix, targetNamespace);
+            nsmanager.AddNamespace("ns0", targetNamespace);
             nsmanager.AddNamespace(
                 "ns1", "ZalviVia.BizTalk.Schemas.OfficeTemplate/3.0");
 
@@ -115,8 +113,7 @@ namespace ZalviVia.Libraries
             string targetNamespace)
         {
             XmlNamespaceManager nsmanager = new XmlNamespaceManager(xmlData.NameTable);
-            string TargetNamespacePrefix = "ns0";
-            nsmanager.AddNamespace(TargetNamespacePrefix, targetNamespace);
+            nsmanager.AddNamespace("ns0", targetNamespace);
             nsmanager.AddNamespace(
                 "ns1", "ZalviVia.BizTalk.Schemas.OfficeTemplate/3.0");
 
@@ -408,8 +405,6 @@ namespace ZalviVia.Libraries
             MainDocumentPart mp,
             System.IO.Packaging.Package pkg)
         {
-            string rId = string.Empty;
-
             Uri uri = new Uri("/word/media/" + newImageFileName.Replace(" ", "").Substring(newImageFileName.LastIndexOf('\\') + 1),
                          UriKind.Relative);
 
@@ -423,9 +418,7 @@ namespace ZalviVia.Libraries
                 imagePart.FeedData(fileStream);
             }
 
-            rId = wp.MainDocumentPart.GetIdOfPart(imagePart);
-
-            return rId;
+            return wp.MainDocumentPart.GetIdOfPart(imagePart);
         }
 
         /// <summary>
